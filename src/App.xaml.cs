@@ -9,10 +9,10 @@ namespace LanroTor
         {
             // Any exception that reaches the dispatcher is shown in full and then marked handled,
             // so the installer window stays open instead of the process ending.
-            this.DispatcherUnhandledException += (s, ex) =>
+            this.DispatcherUnhandledException += (s, args) =>
             {
-                System.Windows.MessageBox.Show(ex.Exception.ToString(), "Error en Instalador", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
-                ex.Handled = true;
+                System.Windows.MessageBox.Show(args.Exception.ToString(), "Error en Instalador", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                args.Handled = true;
             };
             var win = new MainWindow();
             win.Show();
