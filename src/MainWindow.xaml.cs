@@ -26,8 +26,7 @@ namespace LanroTor
                 this.Icon = logo;
                 ImgAppLogo.Source = logo;
                 
-                var badge = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/sidebar_badge.png", UriKind.Absolute));
-                ImgSidebarBadge.Source = badge;
+                ImgSidebarBadge.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/sidebar_badge.png", UriKind.Absolute));
             }
             catch { }
         }
@@ -85,8 +84,7 @@ namespace LanroTor
                 await Task.Delay(250);
 
                 // Kill running AlnoDor if any to prevent locked file errors
-                var procs = Process.GetProcessesByName("AlnoDor");
-                foreach (var p in procs)
+                foreach (var p in Process.GetProcessesByName("AlnoDor"))
                 {
                     try
                     {
@@ -313,7 +311,7 @@ namespace LanroTor
                         // A match is only accepted if the computed start holds a local file header
                         // signature. This rejects signature bytes that occur by chance inside the
                         // executable image.
-                        if (stream.Read(lfhSig, 0, 4) == 4 && lfhSig[0] == 0x50 && lfhSig[1] == 0x4B && lfhSig[2] == 0x03 && lfhSig[3] == 0x04)
+                        if (stream.Read(lfhSig, 0, lfhSig.Length) == lfhSig.Length && lfhSig[0] == 0x50 && lfhSig[1] == 0x4B && lfhSig[2] == 0x03 && lfhSig[3] == 0x04)
                         {
                             return zipDataStart;
                         }
